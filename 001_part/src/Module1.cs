@@ -75,90 +75,92 @@ internal unsafe partial class Module1
     [SuppressUnmanagedCodeSecurity()]
     public static extern void* EncodePointer(void* Ptr);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="??2@YAPEAX_K@Z", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void* @new(ulong p0);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="__CxxQueryExceptionSize", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern int __CxxQueryExceptionSize();
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="__CxxDetectRethrow", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern int __CxxDetectRethrow(void* p0);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="_aligned_malloc", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void* _aligned_malloc(ulong p0, ulong p1);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="_aligned_free", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void _aligned_free(void* p0);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="__CxxUnregisterExceptionObject", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void __CxxUnregisterExceptionObject(void* p0, int p1);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="??3@YAXPEAX@Z", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void delete(void* p0);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="__CxxExceptionFilter", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="NativeRelease", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void NativeRelease(void* p0);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="__CxxRegisterExceptionObject", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern int __CxxRegisterExceptionObject(void* p0, void* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity()]
-    internal static extern void BlendImage(Image444* _this, Image444* tgt, tagRECT* rect, IScriptEnvironment* env);
+    internal static void BlendImage(Image444* _this, Image444* tgt, tagRECT* rect, IScriptEnvironment* env)
+    {
+        // _this is laid over tgt at rect's top left with its own alpha; what falls outside tgt is
+        // left out.
+        int top = Math.Max(rect->top, 0), bottom = Math.Min(rect->bottom, tgt->height);
+        int left = Math.Max(rect->left, 0), right = Math.Min(rect->right, tgt->width);
+        for (int y = top; y < bottom; y++)
+        {
+            byte* src = (byte*)_this->data + (y - rect->top) * _this->pitch + (left - rect->left) * 4;
+            byte* dst = (byte*)tgt->data + y * tgt->pitch + left * 4;
+            for (int x = left; x < right; x++, src += 4, dst += 4)
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    dst[i] = (byte)((src[i] * src[3] + dst[i] * (255 - src[3]) + 127) / 255);
+                }
+            }
+        }
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="_getFiberPtrId", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void* _getFiberPtrId();
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="_amsg_exit", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void _amsg_exit(int p0);
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("KERNEL32.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="Sleep", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void Sleep(uint p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="__security_init_cookie", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void __security_init_cookie();
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="_cexit", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void _cexit();
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="?terminate@@YAXXZ", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern void terminate();
 
-    [DllImport("", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="", ExactSpelling=false, PreserveSig=true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("MSVCR100.dll", SetLastError=true, CallingConvention=CallingConvention.Cdecl, CharSet=CharSet.None, EntryPoint="__FrameUnwindFilter", ExactSpelling=false, PreserveSig=true)]
     [SuppressUnmanagedCodeSecurity()]
     internal static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 

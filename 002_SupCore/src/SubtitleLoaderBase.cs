@@ -238,7 +238,7 @@ namespace SupCore
         {
             if (this.m_SwapCbCr)
             {
-                Swap(ref u, ref y);
+                Swap(ref u, ref v);
             }
 
             byte r, g, b;
@@ -260,9 +260,9 @@ namespace SupCore
             u -= 128;
             v -= 128;
 
-            r = ScaledPixelClip(y + u * ColorSpace.cbu);
+            r = ScaledPixelClip(y + v * ColorSpace.crv);
             g = ScaledPixelClip(y - u * ColorSpace.cgu - v * ColorSpace.cgv);
-            b = ScaledPixelClip(y + v * ColorSpace.crv);
+            b = ScaledPixelClip(y + u * ColorSpace.cbu);
         }
 
         protected class ColorSpace
