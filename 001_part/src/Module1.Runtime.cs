@@ -2,8 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using b;
 
-#pragma warning disable
-
 /// <summary>
 /// The module's start and end, and the native state that Module1.cs reads.
 /// </summary>
@@ -94,7 +92,6 @@ internal unsafe partial class Module1
         UninitializeDefaultDomain(null);
     }
 
-    [System.Diagnostics.DebuggerStepThrough()]
     internal static void qc(LanguageSupport* c)
     {
         IsDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
