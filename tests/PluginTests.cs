@@ -69,6 +69,8 @@ public unsafe class PluginTests
         int exitCode = AvsHost.Main(new[] { plugin, "missing.sup", "25", png });
         Console.SetError(stderr);
         Assert.Equal(1, exitCode);
+        // The plugin's resolver leaves an assembly that its folder lacks to the runtime.
+        Assert.Null(Type.GetType("Missing, Missing.resources"));
         Assert.StartsWith("error: System.IO.FileNotFoundException: ", error.ToString());
     }
 }

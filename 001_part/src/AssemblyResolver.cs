@@ -7,6 +7,7 @@ internal class AssemblyResolver
     public static Assembly ResolveEventHandler(object sender, ResolveEventArgs args)
     {
         string t = new FileInfo(Assembly.GetExecutingAssembly().Location).DirectoryName;
-        return Assembly.UnsafeLoadFrom(Path.Combine(t, args.Name.Split(new char[] { ',' })[0] + ".dll"));
+        string path = Path.Combine(t, args.Name.Split(new char[] { ',' })[0] + ".dll");
+        return File.Exists(path) ? Assembly.UnsafeLoadFrom(path) : null;
     }
 }
