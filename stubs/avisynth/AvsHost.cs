@@ -65,7 +65,7 @@ public static unsafe class AvsHost
     public static int Main(string[] args)
     {
         IScriptEnvironment env = new IScriptEnvironment { ThrowError = &ThrowError, AddFunction = &AddFunction, MakeWritable = &MakeWritable };
-        VideoInfo vi = new VideoInfo { width = 640, height = 360, fps_numerator = 25, fps_denominator = 1, num_frames = 250, pixel_type = VideoInfo.CS_BGR32 };
+        VideoInfo vi = new VideoInfo { width = 640, height = 360, fps_numerator = 25, fps_denominator = 1, pixel_type = VideoInfo.CS_BGR32 };
         IClip source = new IClip { GetFrame = &BlackFrame, vi = &vi };
         try
         {
@@ -76,7 +76,7 @@ public static unsafe class AvsHost
             arg[1] = new AVSValue { dataType = (short)'s', @string = (sbyte*)Marshal.StringToHGlobalAnsi(args[1]) };
             arg[2] = Flag(args, 4);
             arg[3] = Flag(args, 5);
-            AVSValue arguments = new AVSValue { dataType = (short)'a', arraySize = 4, array = arg };
+            AVSValue arguments = new AVSValue { dataType = (short)'a', array = arg };
             AVSValue result;
             function(&result, &arguments, functionData, &env);
             IClip* clip = result.clip;

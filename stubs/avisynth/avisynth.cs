@@ -7,12 +7,10 @@ using System.Runtime.InteropServices;
 [StructLayout(LayoutKind.Explicit)]
 internal unsafe struct AVSValue
 {
-    // 'c' clip, 'b' bool, 'i' int, 's' string, 'a' array, 'v' void (not given).
+    // 'c' clip, 'b' bool, 's' string, 'a' array, 'v' void (not given).
     [FieldOffset(0)] internal short dataType;
-    [FieldOffset(2)] internal short arraySize;
     [FieldOffset(8)] internal IClip* clip;
     [FieldOffset(8)] internal bool boolean;
-    [FieldOffset(8)] internal int integer;
     [FieldOffset(8)] internal sbyte* @string;
     [FieldOffset(8)] internal AVSValue* array;
 }
@@ -22,7 +20,6 @@ internal unsafe struct VideoInfo
     internal const int CS_BGR32 = 1 << 28 | 1 << 1;
     internal int width, height;
     internal uint fps_numerator, fps_denominator;
-    internal int num_frames;
     internal int pixel_type;
 }
 
