@@ -10,19 +10,19 @@ public unsafe class PluginTests
     {
         Assert.Equal(1, Module1.Initialized);
         Assert.True(Module1.IsLockInitialized());
-        Assert.True(Module1.ku != null);
+        Assert.True(Module1.__onexitbegin_m != null);
         Assert.True(Module1.__onexitbegin_app_domain != null);
-        Assert.Equal(1, Module1.ik);
+        Assert.Equal(1, Module1.AppDomainCount);
 
         Module1.DomainUnload(null, EventArgs.Empty);
         Assert.Equal(1, Module1.Uninitialized);
-        Assert.True(Module1.ku == null);
+        Assert.True(Module1.__onexitbegin_m == null);
         Assert.True(Module1.__onexitbegin_app_domain == null);
         Assert.False(Module1.IsLockInitialized());
-        Assert.Equal(0, Module1.ik);
+        Assert.Equal(0, Module1.AppDomainCount);
 
         Module1.DomainUnload(null, EventArgs.Empty);
-        Assert.Equal(0, Module1.ik);
+        Assert.Equal(0, Module1.AppDomainCount);
         Assert.False(Module1.IsLockInitialized());
     }
 

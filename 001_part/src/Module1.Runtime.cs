@@ -13,18 +13,18 @@ internal unsafe partial class Module1
     internal static __enative_startup_state __native_startup_state;
 
     /// <summary>
-    /// ig: the per-process work ran; ij: the native work ran; iu: native start-up ran (then _cexit
-    /// is owed); ii: there is per-process work to undo. ik counts the domains that are initialized.
+    /// Which parts of the start ran; after native start-up, _cexit is owed. UninitializationNeeded:
+    /// there is per-process work to undo. AppDomainCount counts the domains that are initialized.
     /// </summary>
-    internal static bool ig, ij, ii, iu;
-    internal static int ik;
+    internal static bool InitializedPerProcess, InitializedNative, UninitializationNeeded, NativeStartupRan;
+    internal static int AppDomainCount;
 
     /// <summary>
     /// The process exit table: its size and its encoded begin and end.
     /// </summary>
-    internal static ulong kt;
-    internal static delegate*<void>* ku;
-    internal static delegate*<void>* kv;
+    internal static ulong __exit_list_size;
+    internal static delegate*<void>* __onexitbegin_m;
+    internal static delegate*<void>* __onexitend_m;
 
     /// <summary>
     /// The module initializer.
@@ -66,7 +66,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// The module has per-process work: the process exit table.
     /// </summary>
-    internal static bool pk()
+    internal static bool HasPerProcess()
     {
         return true;
     }
@@ -74,7 +74,7 @@ internal unsafe partial class Module1
     /// <summary>
     /// The module has no native initializers to run.
     /// </summary>
-    internal static bool pl()
+    internal static bool HasNative()
     {
         return false;
     }
@@ -82,17 +82,17 @@ internal unsafe partial class Module1
     /// <summary>
     /// Runs NoOpCallback in the default domain, the only domain on .NET.
     /// </summary>
-    internal static void po()
+    internal static void RunNoOpInDefaultDomain()
     {
         NoOpCallback(null);
     }
 
-    internal static void qf()
+    internal static void UninitializeInDefaultDomain()
     {
         UninitializeDefaultDomain(null);
     }
 
-    internal static void qc(LanguageSupport* c)
+    internal static void RunInitializationPhases(LanguageSupport* c)
     {
         IsDefaultDomain = AppDomain.CurrentDomain.IsDefaultAppDomain();
         if (IsDefaultDomain)
@@ -104,8 +104,8 @@ internal unsafe partial class Module1
             SetMessage((bk*)c, "The C++ module failed to load during process initialization.\n");
             PerProcessState = Progress.State.Started;
             _initatexit_m();
-            ig = true;
-            ii = true;
+            InitializedPerProcess = true;
+            UninitializationNeeded = true;
             PerProcessState = Progress.State.Completed;
         }
         SetMessage((bk*)c, "The C++ module failed to load during appdomain initialization.\n");
@@ -116,18 +116,18 @@ internal unsafe partial class Module1
         InitializeUninitializer(c);
     }
 
-    internal static void qs(object value)
+    internal static void StoreLockObject(object value)
     {
         LockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
-    internal static object qt()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         return handle == null ? null : ((GCHandle)handle).Target;
     }
 
-    internal static void qu()
+    internal static void FreeLockObject()
     {
         ((GCHandle)GetLockHandle()).Free();
         LockHandle = null;
@@ -135,10 +135,10 @@ internal unsafe partial class Module1
 
     internal static void _exit_callback()
     {
-        if (ku != null)
+        if (__onexitbegin_m != null)
         {
-            RunExitTable(ref ku, ref kv);
-            kt = 0;
+            RunExitTable(ref __onexitbegin_m, ref __onexitend_m);
+            __exit_list_size = 0;
             RemoveLockReference();
         }
     }

@@ -365,13 +365,13 @@ internal unsafe partial class Module1
     {
         // Initialization is needed once per process under the first condition pair, or when native
         // startup is still uninitialized under the second.
-        return pk() && !ig || pl() && !ij && __native_startup_state == __enative_startup_state.__uninitialized;
+        return HasPerProcess() && !InitializedPerProcess || HasNative() && !InitializedNative && __native_startup_state == __enative_startup_state.__uninitialized;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsUninitialization()
     {
-        return ii;
+        return UninitializationNeeded;
     }
 
     internal static void InitializeInitialized()
@@ -415,7 +415,7 @@ internal unsafe partial class Module1
         // The message is set before each step, so a failure during that step reports which phase
         // broke.
         SetMessage((bk*)c, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        po();
+        RunNoOpInDefaultDomain();
     }
 
     [DebuggerStepThrough()]
@@ -438,14 +438,14 @@ internal unsafe partial class Module1
         _exit_callback();
         // Both flags are cleared so that a later load goes through full initialization again.
         // _cexit runs only if native startup had completed.
-        ig = false;
-        if (iu)
+        InitializedPerProcess = false;
+        if (NativeStartupRan)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            iu = false;
+            NativeStartupRan = false;
         }
-        ij = false;
+        InitializedNative = false;
         return 0;
     }
 
@@ -460,11 +460,11 @@ internal unsafe partial class Module1
         {
             // The shared counter is decremented before the appdomain exit callbacks run.
             // Process-wide cleanup happens only in the last domain to leave.
-            bool t = Interlocked.Decrement(ref ik) == 0;
+            bool t = Interlocked.Decrement(ref AppDomainCount) == 0;
             _app_exit_callback();
             if (t)
             {
-                qf();
+                UninitializeInDefaultDomain();
             }
         }
     }
@@ -477,11 +477,11 @@ internal unsafe partial class Module1
         // The error from cleanup is wrapped with the original load error so neither is lost.
         try
         {
-            bool t = Interlocked.Decrement(ref ik) == 0;
+            bool t = Interlocked.Decrement(ref AppDomainCount) == 0;
             UninitializeAppDomain();
             if (t)
             {
-                qf();
+                UninitializeInDefaultDomain();
             }
         }
         catch (Exception v)
@@ -521,10 +521,10 @@ internal unsafe partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref ik);
+                Interlocked.Increment(ref AppDomainCount);
                 v = true;
             }
-            qc(c);
+            RunInitializationPhases(c);
         }
         catch (Exception ex)
         {
@@ -598,7 +598,7 @@ internal unsafe partial class Module1
     internal static void SetLockObject(object value)
     {
         LockHandle = null;
-        qs(value);
+        StoreLockObject(value);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -606,7 +606,7 @@ internal unsafe partial class Module1
     [SecuritySafeCritical()]
     internal static bool IsLockInitialized()
     {
-        return qt() != null;
+        return GetLockObject() != null;
     }
 
     [SecurityCritical()]
@@ -618,7 +618,7 @@ internal unsafe partial class Module1
         if (!IsLockInitialized())
         {
             LockHandle = null;
-            qs(new object());
+            StoreLockObject(new object());
             LockRefCount = 0;
         }
         LockRefCount += 1;
@@ -633,7 +633,7 @@ internal unsafe partial class Module1
         LockRefCount += -1;
         if (LockRefCount == 0)
         {
-            qu();
+            FreeLockObject();
         }
     }
 
@@ -641,14 +641,14 @@ internal unsafe partial class Module1
     [DebuggerStepThrough()]
     internal static void EnterLock()
     {
-        Monitor.Enter(qt());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical()]
     [DebuggerStepThrough()]
     internal static void ExitLock()
     {
-        Monitor.Exit(qt());
+        Monitor.Exit(GetLockObject());
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -661,7 +661,7 @@ internal unsafe partial class Module1
         // caller must not exit it.
         if (IsLockInitialized())
         {
-            Monitor.Enter(qt());
+            Monitor.Enter(GetLockObject());
             c = true;
         }
         return c;
@@ -675,7 +675,7 @@ internal unsafe partial class Module1
         bool c = false;
         if (IsLockInitialized())
         {
-            Monitor.Exit(qt());
+            Monitor.Exit(GetLockObject());
             c = true;
         }
         return c;
@@ -697,7 +697,7 @@ internal unsafe partial class Module1
         LockRefCount += -1;
         if (LockRefCount == 0)
         {
-            qu();
+            FreeLockObject();
         }
     }
 
@@ -711,10 +711,10 @@ internal unsafe partial class Module1
         {
             // The table is 32 entries in 256 bytes, so each entry is 8 bytes, the size of a 64-bit
             // function pointer. It starts empty, with the end equal to the begin.
-            kt = 32;
+            __exit_list_size = 32;
             // The pointer is stored encoded; it must go through DecodePointer before use.
-            ku = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(256).ToPointer());
-            kv = ku;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(256).ToPointer());
+            __onexitend_m = __onexitbegin_m;
             t = 1;
         }
         return t;
