@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using b;
+using CrtImplementationDetails;
 
 /// <summary>
 /// The module's start and end, and the native state that Module1.cs reads.
@@ -101,14 +101,14 @@ internal unsafe partial class Module1
         }
         if (NeedsInitialization())
         {
-            SetMessage((bk*)c, "The C++ module failed to load during process initialization.\n");
+            SetMessage((MessageHandle*)c, "The C++ module failed to load during process initialization.\n");
             PerProcessState = Progress.State.Started;
             _initatexit_m();
             InitializedPerProcess = true;
             UninitializationNeeded = true;
             PerProcessState = Progress.State.Completed;
         }
-        SetMessage((bk*)c, "The C++ module failed to load during appdomain initialization.\n");
+        SetMessage((MessageHandle*)c, "The C++ module failed to load during appdomain initialization.\n");
         PerAppDomainState = Progress.State.Started;
         _initatexit_app_domain();
         PerAppDomainState = Progress.State.Completed;

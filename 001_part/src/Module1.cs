@@ -7,7 +7,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
-using b;
+using CrtImplementationDetails;
 using SupCore;
 using System.Security;
 using System.Security.Permissions;
@@ -243,7 +243,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough()]
     [SecuritySafeCritical()]
-    internal static ar* AllocCoreHandle(ar* c)
+    internal static CoreHandle* AllocCoreHandle(CoreHandle* c)
     {
         GCHandle t = default;
         // The handle starts with no target, so it can be stored in native memory before any core
@@ -255,7 +255,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough()]
     [SecurityCritical()]
-    internal static void FreeCoreHandle(ar* c)
+    internal static void FreeCoreHandle(CoreHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
         GCHandle v = default;
@@ -268,7 +268,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough()]
     [SecurityCritical()]
-    internal static ar* SetCore(ar* c, SupCoreMain t)
+    internal static CoreHandle* SetCore(CoreHandle* c, SupCoreMain t)
     {
         IntPtr v = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
         GCHandle ah = default;
@@ -279,7 +279,7 @@ internal unsafe partial class Module1
     }
 
     [SecuritySafeCritical()]
-    internal static SupCoreMain GetCore(ar* c)
+    internal static SupCoreMain GetCore(CoreHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
         GCHandle v = default;
@@ -289,7 +289,7 @@ internal unsafe partial class Module1
     }
 
     [SecuritySafeCritical()]
-    internal static SupCoreMain GetCoreConst(ar* c)
+    internal static SupCoreMain GetCoreConst(CoreHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
         GCHandle v = default;
@@ -414,7 +414,7 @@ internal unsafe partial class Module1
     {
         // The message is set before each step, so a failure during that step reports which phase
         // broke.
-        SetMessage((bk*)c, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        SetMessage((MessageHandle*)c, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
         RunNoOpInDefaultDomain();
     }
 
@@ -422,7 +422,7 @@ internal unsafe partial class Module1
     [SecurityCritical()]
     internal static void InitializeUninitializer(LanguageSupport* c)
     {
-        SetMessage((bk*)c, "The C++ module failed to load during registration for the unload events.\n");
+        SetMessage((MessageHandle*)c, "The C++ module failed to load during registration for the unload events.\n");
         RegisterModuleUninitializer(DomainUnload);
     }
 
@@ -493,14 +493,14 @@ internal unsafe partial class Module1
     [SecurityCritical()]
     internal static LanguageSupport* ConstructLanguageSupport(LanguageSupport* c)
     {
-        AllocMessageHandle((bk*)c);
+        AllocMessageHandle((MessageHandle*)c);
         return c;
     }
 
     [SecurityCritical()]
     internal static void DestructLanguageSupport(LanguageSupport* c)
     {
-        FreeMessageHandle((bk*)c);
+        FreeMessageHandle((MessageHandle*)c);
     }
 
     [DebuggerStepThrough()]
@@ -512,7 +512,7 @@ internal unsafe partial class Module1
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetMessage((bk*)c, "The C++ module failed to load.\n");
+            SetMessage((MessageHandle*)c, "The C++ module failed to load.\n");
             // The increment sits in a finally of a constrained region so it cannot be interrupted
             // halfway. v then records exactly whether Cleanup has a count to undo.
             RuntimeHelpers.PrepareConstrainedRegions();
@@ -535,13 +535,13 @@ internal unsafe partial class Module1
                 Cleanup(c, ex);
             }
             // The last message set before the failure becomes the exception text.
-            throw new ModuleLoadException(GetMessage((bk*)c), ex);
+            throw new ModuleLoadException(GetMessage((MessageHandle*)c), ex);
         }
     }
 
     [DebuggerStepThrough()]
     [SecuritySafeCritical()]
-    internal static bk* AllocMessageHandle(bk* c)
+    internal static MessageHandle* AllocMessageHandle(MessageHandle* c)
     {
         GCHandle t = default;
         t = GCHandle.Alloc(null);
@@ -551,7 +551,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough()]
     [SecurityCritical()]
-    internal static void FreeMessageHandle(bk* c)
+    internal static void FreeMessageHandle(MessageHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
         GCHandle v = default;
@@ -562,7 +562,7 @@ internal unsafe partial class Module1
 
     [DebuggerStepThrough()]
     [SecurityCritical()]
-    internal static bk* SetMessage(bk* c, string t)
+    internal static MessageHandle* SetMessage(MessageHandle* c, string t)
     {
         IntPtr v = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
         GCHandle ah = default;
@@ -572,7 +572,7 @@ internal unsafe partial class Module1
     }
 
     [SecuritySafeCritical()]
-    internal static string GetMessage(bk* c)
+    internal static string GetMessage(MessageHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
         GCHandle v = default;

@@ -3,7 +3,7 @@
 /// <summary>
 /// A gcroot of SupCoreMain: one GCHandle slot.
 /// </summary>
-internal unsafe struct ar
+internal unsafe struct CoreHandle
 {
     internal void* handle;
 }
@@ -11,14 +11,14 @@ internal unsafe struct ar
 /// <summary>
 /// A gcroot of the load error message: one GCHandle slot.
 /// </summary>
-internal unsafe struct bk
+internal unsafe struct MessageHandle
 {
     internal void* handle;
 }
 
 internal struct LanguageSupport
 {
-    internal bk message;
+    internal MessageHandle message;
 }
 
 internal enum __enative_startup_state
