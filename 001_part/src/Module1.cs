@@ -9,7 +9,6 @@ using System.Security;
 using System.Threading;
 using CrtImplementationDetails;
 using SupCore;
-using System.Security;
 using System.Security.Permissions;
 
 #pragma warning disable
@@ -169,7 +168,7 @@ internal unsafe partial class Module1
     {
         // AVSValue tags its kind with a single character in dataType. 'c' marks a clip, 's' a
         // string, 'a' an array and 'v' an unset value.
-        return c->dataType == unchecked((short)'c');
+        return c->dataType == 'c';
     }
 
     internal static int GetClipVersion(IClip* c)
@@ -200,19 +199,19 @@ internal unsafe partial class Module1
     {
         // Only the 'v' tag counts as undefined; every other tag, including unknown ones, counts as
         // defined.
-        return c->dataType != unchecked((short)'v');
+        return c->dataType != 'v';
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsString(AVSValue* c)
     {
-        return c->dataType == unchecked((short)'s');
+        return c->dataType == 's';
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsArray(AVSValue* c)
     {
-        return c->dataType == unchecked((short)'a');
+        return c->dataType == 'a';
     }
 
     internal static void SetCacheHints(GenericVideoFilter* c, int cachehints, int frame_range)
@@ -245,10 +244,9 @@ internal unsafe partial class Module1
     [SecuritySafeCritical()]
     internal static CoreHandle* AllocCoreHandle(CoreHandle* c)
     {
-        GCHandle t = default;
         // The handle starts with no target, so it can be stored in native memory before any core
         // object exists. SetCore fills it in later.
-        t = GCHandle.Alloc(null);
+        GCHandle t = GCHandle.Alloc(null);
         *(GCHandle**)((IntPtr)c).ToPointer() = (GCHandle*)((IntPtr)t).ToPointer();
         return c;
     }
@@ -258,8 +256,7 @@ internal unsafe partial class Module1
     internal static void FreeCoreHandle(CoreHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
-        GCHandle v = default;
-        v = (GCHandle)t;
+        GCHandle v = (GCHandle)t;
         // Free may be called only once per handle from AllocCoreHandle. The slot is zeroed
         // afterwards so a second call would read a null handle rather than a freed one.
         v.Free();
@@ -271,8 +268,7 @@ internal unsafe partial class Module1
     internal static CoreHandle* SetCore(CoreHandle* c, SupCoreMain t)
     {
         IntPtr v = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
-        GCHandle ah = default;
-        ah = (GCHandle)v;
+        GCHandle ah = (GCHandle)v;
         // Replacing the target keeps the same handle, so the native slot never needs rewriting.
         ah.Target = t;
         return c;
@@ -282,8 +278,7 @@ internal unsafe partial class Module1
     internal static SupCoreMain GetCore(CoreHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
-        GCHandle v = default;
-        v = (GCHandle)t;
+        GCHandle v = (GCHandle)t;
         // This returns null if SetCore has not yet run on this handle.
         return (SupCoreMain)v.Target;
     }
@@ -292,8 +287,7 @@ internal unsafe partial class Module1
     internal static SupCoreMain GetCoreConst(CoreHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
-        GCHandle v = default;
-        v = (GCHandle)t;
+        GCHandle v = (GCHandle)t;
         return (SupCoreMain)v.Target;
     }
 
@@ -543,8 +537,7 @@ internal unsafe partial class Module1
     [SecuritySafeCritical()]
     internal static MessageHandle* AllocMessageHandle(MessageHandle* c)
     {
-        GCHandle t = default;
-        t = GCHandle.Alloc(null);
+        GCHandle t = GCHandle.Alloc(null);
         *(GCHandle**)((IntPtr)c).ToPointer() = (GCHandle*)((IntPtr)t).ToPointer();
         return c;
     }
@@ -554,8 +547,7 @@ internal unsafe partial class Module1
     internal static void FreeMessageHandle(MessageHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
-        GCHandle v = default;
-        v = (GCHandle)t;
+        GCHandle v = (GCHandle)t;
         v.Free();
         *(GCHandle**)((IntPtr)c).ToPointer() = (GCHandle*)((IntPtr)0).ToPointer();
     }
@@ -565,8 +557,7 @@ internal unsafe partial class Module1
     internal static MessageHandle* SetMessage(MessageHandle* c, string t)
     {
         IntPtr v = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
-        GCHandle ah = default;
-        ah = (GCHandle)v;
+        GCHandle ah = (GCHandle)v;
         ah.Target = t;
         return c;
     }
@@ -575,8 +566,7 @@ internal unsafe partial class Module1
     internal static string GetMessage(MessageHandle* c)
     {
         IntPtr t = new IntPtr(*(GCHandle**)((IntPtr)c).ToPointer());
-        GCHandle v = default;
-        v = (GCHandle)t;
+        GCHandle v = (GCHandle)t;
         return (string)v.Target;
     }
 
@@ -705,9 +695,8 @@ internal unsafe partial class Module1
     [SecurityCritical()]
     internal static int _initatexit_m()
     {
-        bool v = true;
         int t = 0;
-        if (AddLockReferenceAndCheck() == v)
+        if (AddLockReferenceAndCheck())
         {
             // The table is 32 entries in 256 bytes, so each entry is 8 bytes, the size of a 64-bit
             // function pointer. It starts empty, with the end equal to the begin.
@@ -724,11 +713,10 @@ internal unsafe partial class Module1
     [DebuggerStepThrough()]
     internal static int _initatexit_app_domain()
     {
-        bool v = true;
         // This returns 1 even when the lock check fails; only _initatexit_m reports that failure
         // with 0.
         int t = 1;
-        if (AddLockReferenceAndCheck() == v)
+        if (AddLockReferenceAndCheck())
         {
             __exit_list_size_app_domain = 32;
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(Marshal.AllocHGlobal(256).ToPointer());
